@@ -38,7 +38,7 @@ internal sealed class AutoClips : IMicrophoneSubscriber
     /// <summary>
     /// Shared with ContactLines to find the same plugin.
     /// </summary>
-    internal const string MimicsGuid = "someauthor.LethalMimics";
+    internal const string MimicsGuid = "brant.LethalMimics";
     private const float MaxSeconds = 8f;
     /// <summary>
     /// Seconds of quiet after speaking before a take is finished.
@@ -259,7 +259,7 @@ internal sealed class AutoClips : IMicrophoneSubscriber
         levels.Sort();
         // The middle values are the sorted lists at Count/2; for lengths 1, 2, 3, 4, 5 s it
         // reports 3 s.
-        Plugin.Log.LogInfo(FormattableString.Invariant(
+        Plugin.Log.LogInfo(string.Create(System.Globalization.CultureInfo.InvariantCulture,
             $"Auto clips: {_since.Count} lines since the last landing, {lengths[0]:0.0} to {lengths[^1]:0.0} s " +
             $"long (half under {lengths[lengths.Count / 2]:0.0} s), speech at {levels[0]:0} to " +
             $"{levels[^1]:0} dB (half under {levels[levels.Count / 2]:0} dB)"));
@@ -432,7 +432,7 @@ internal sealed class AutoClips : IMicrophoneSubscriber
             _since.Add((line.Seconds, line.Level));
             // Only the first four lines are logged.
             if (++_made <= 4)
-                Plugin.Log.LogInfo(FormattableString.Invariant(
+                Plugin.Log.LogInfo(string.Create(System.Globalization.CultureInfo.InvariantCulture,
                     $"Auto clips: a {line.Seconds:0.0} s {line.Kind} for the monsters, speech at {line.Level:0} dB, " +
                     $"made in {line.Ms:0.0} ms beside the game"));
         }
