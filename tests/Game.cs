@@ -6,9 +6,11 @@
  */
 using System;
 using System.IO;
+using System.Reflection;
 using System.Threading;
 using Example;
 using NAudio.Wave;
+using TalmeTia;
 using UnityEngine;
 using Xunit;
 
@@ -25,6 +27,7 @@ namespace Tests
     {
         public const int Rate = 48000;
         public const ulong CrewmateSteam = 76561198000000002;
+        const BindingFlags Private = BindingFlags.NonPublic | BindingFlags.Static | BindingFlags.Instance;
         public static readonly WaveFormat Format = WaveFormat.CreateIeeeFloatWaveFormat(Rate, 1);
 
         public readonly Lobby Lobby;
@@ -58,23 +61,16 @@ namespace Tests
             for (var end = Time.time + seconds; Time.time < end;) Lobby.Step(new float[Rate / 50], Format);
         }
 
-        /// <summary>Says the audio a frame at a time, then is quiet long enough for the take to end.</summary>
+        /// <summary>Says the audio a frame at a time, is quiet long enough for the take to end, then lets the clips it made in.</summary>
         public void Say(float[] audio)
         {
             for (var at = 0; at < audio.Length; at += Rate / 50)
                 Lobby.Step(new ArraySegment<float>(audio, at, Math.Min(Rate / 50, audio.Length - at)), Format);
             Quiet(0.5f);
-        }
-
-        /// <summary>Quiet frames, giving the workers time, until done is true or ten seconds pass.</summary>
-        public bool Until(Func<bool> done)
-        {
-            for (var end = Time.time + 10f; Time.time < end; Thread.Sleep(1))
-            {
-                if (done()) return true;
-                Quiet(Lobby.Frame);
-            }
-            return done();
+            // The clips are made beside the game, which runs far faster than real time here.
+            var clips = typeof(AutoClips).GetField("_instance", Private)!.GetValue(null);
+            while (clips != null && (int)typeof(AutoClips).GetField("_pending", Private)!.GetValue(clips)! > 0) Thread.Sleep(1);
+            Quiet(Lobby.Frame);
         }
 
         /// <summary>Words of a voice-like tone, each given as its start and length in seconds, within a take of that many seconds.</summary>
