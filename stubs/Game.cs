@@ -81,7 +81,6 @@ public class QuickMenuManager : MonoBehaviour
             slot.volumeSlider.SetValueWithoutNotify(volumes[playerObjectId] * slot.volumeSlider.maxValue);
     }
 
-    [MethodImpl(MethodImplOptions.NoInlining)]
     void Update()
     {
     }

@@ -27,7 +27,7 @@ namespace Tests
     {
         public const int Rate = 48000;
         public const ulong CrewmateSteam = 76561198000000002;
-        const BindingFlags Private = BindingFlags.NonPublic | BindingFlags.Static | BindingFlags.Instance;
+        public const BindingFlags Private = BindingFlags.NonPublic | BindingFlags.Static | BindingFlags.Instance;
         public static readonly WaveFormat Format = WaveFormat.CreateIeeeFloatWaveFormat(Rate, 1);
 
         public readonly Lobby Lobby;
@@ -49,6 +49,9 @@ namespace Tests
             Lobby.Step();
         }
 
+        /// <summary>The plug-in's AutoClips, once it has started listening.</summary>
+        public static object? AutoClipsInstance => typeof(AutoClips).GetField("_instance", Private)!.GetValue(null);
+
         public static string VolumesFile(string folder) => Path.Combine(folder, "data", "TalmeTia", "volumes.txt");
 
         public string Log => _log.ToString();
@@ -68,7 +71,7 @@ namespace Tests
                 Lobby.Step(new ArraySegment<float>(audio, at, Math.Min(Rate / 50, audio.Length - at)), Format);
             Quiet(0.5f);
             // The clips are made beside the game, which runs far faster than real time here.
-            var clips = typeof(AutoClips).GetField("_instance", Private)!.GetValue(null);
+            var clips = AutoClipsInstance;
             while (clips != null && (int)typeof(AutoClips).GetField("_pending", Private)!.GetValue(clips)! > 0) Thread.Sleep(1);
             Quiet(Lobby.Frame);
         }

@@ -21,7 +21,7 @@ namespace Tests
     public class MimicTests(Game game)
     {
         const string Contact = "Mimic voices: a Masked came within 15 m of a player, so it tries a line now";
-        const BindingFlags Private = BindingFlags.NonPublic | BindingFlags.Static | BindingFlags.Instance;
+        const BindingFlags Private = Game.Private;
         readonly Example.Lobby _lobby = game.Lobby;
         static MimicManager Manager => MimicManager.Instance!;
         /// <summary>A take of two words, which makes a sentence and a word.</summary>
@@ -137,8 +137,7 @@ namespace Tests
         public void ATakeCutAtEightSecondsCarriesTheRunStillGoingIntoTheNext()
         {
             game.Quiet(1f);
-            var instance = typeof(AutoClips).GetField("_instance", Private)!.GetValue(null);
-            var buffer = (List<float>)typeof(AutoClips).GetField("_buffer", Private)!.GetValue(instance)!;
+            var buffer = (List<float>)typeof(AutoClips).GetField("_buffer", Private)!.GetValue(Game.AutoClipsInstance)!;
             // Words of 0.6 s every 0.85 s: the tenth is still going at 8 s.
             var speech = Game.Words(9f, Enumerable.Range(0, 11).Select(i => (0.85f * i, 0.6f)).ToArray());
             var carried = -1;

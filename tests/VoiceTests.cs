@@ -125,7 +125,7 @@ namespace Tests
                 Assert.Equal(VadSensitivityLevels.VeryHighSensitivity, voice.VadSensitivity);
 
                 // The voice chat starting again with its own values gets ours back.
-                typeof(VoiceSettings).GetField("_denoiseAmount", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!.SetValue(voice, 3);
+                typeof(VoiceSettings).GetField("_denoiseAmount", Game.Private)!.SetValue(voice, 3);
                 new GameObject("Voice chat").AddComponent<Dissonance.DissonanceComms>();
                 _lobby.Step();
                 Assert.Equal(NoiseSuppressionLevels.Disabled, voice.DenoiseAmount);
