@@ -162,6 +162,7 @@ internal sealed class AutoClips : IMicrophoneSubscriber
         if (comms == null || manager == null || !(bool)_registered.GetValue(manager))
         {
             _capturing = false;
+            if (_comms != null) _comms.UnsubscribeFromRecordedAudio(this);
             _comms = null;
             return;
         }
@@ -172,8 +173,8 @@ internal sealed class AutoClips : IMicrophoneSubscriber
             _session = manager;
             _lines.Clear();
         }
-        // Subscribes once per DissonanceComms instance, after dropping any partial recording from
-        // before.
+        // Subscribes to a DissonanceComms instance it isn't listening to, after dropping any partial
+        // recording from before.
         if (comms != _comms)
         {
             _comms = comms;

@@ -183,10 +183,12 @@ internal sealed class AutoClips : IMicrophoneSubscriber
         var round = StartOfRound.Instance;
         var comms = round != null ? round.voiceChatModule : null;
         var manager = _getManager();
-        // Clearing _comms makes the next valid Update subscribe again and clear the buffer.
+        // Unsubscribing and clearing _comms makes the next valid Update subscribe again, once, and
+        // clear the buffer.
         if (comms == null || manager == null || !_isRegistered(manager))
         {
             _capturing = false;
+            if (_comms != null) _comms.UnsubscribeFromRecordedAudio(this);
             _comms = null;
             return;
         }

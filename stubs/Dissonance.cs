@@ -40,6 +40,8 @@ namespace Dissonance
 
         public void SubscribeToRecordedAudio(IMicrophoneSubscriber listener) => _subscribers.Add(listener);
 
+        public bool UnsubscribeFromRecordedAudio(IMicrophoneSubscriber listener) => _subscribers.Remove(listener);
+
         public VoicePlayerState? FindPlayer(string playerId) => playerId == LocalPlayerName ? _local : null;
 
         /// <summary>The stand-in's microphone: the host hands it each piece of audio as it is recorded.</summary>

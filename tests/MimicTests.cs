@@ -43,6 +43,16 @@ namespace Tests
             Assert.Contains(made, clip => clip.Seconds > 1.4f);
             Assert.Contains(made, clip => clip.Seconds is > 0.5f and < 0.8f);
 
+            // The manager gone for a moment and back: the same voice chat is heard once, not twice.
+            Manager.registered = false;
+            _lobby.Step();
+            Manager.registered = true;
+            game.Quiet(16f);
+            first = Newest();
+            game.Say(Take);
+            Assert.Equal(2, MadeAfter(first));
+            Assert.All(Yours.Values.Where(clip => clip.id > first), clip => Assert.True(clip.Seconds < 1.8f));
+
             NetworkManager.Singleton!.IsServer = false;
             try
             {
