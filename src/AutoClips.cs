@@ -36,7 +36,7 @@ namespace TalmeTia;
 internal sealed class AutoClips : IMicrophoneSubscriber
 {
     /// <summary>
-    /// Shared with ContactLines to find the same plugin.
+    /// LethalMimics' plugin GUID, shared with the other classes that look it up.
     /// </summary>
     internal const string MimicsGuid = "brant.LethalMimics";
     private const float MaxSeconds = 8f;

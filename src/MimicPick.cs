@@ -35,7 +35,7 @@ namespace TalmeTia
 
         internal static void Register(Harmony harmony)
         {
-            if (!Chainloader.PluginInfos.TryGetValue("brant.LethalMimics", out var info) || info.Instance == null) return;
+            if (!Chainloader.PluginInfos.TryGetValue(AutoClips.MimicsGuid, out var info) || info.Instance == null) return;
             var manager = info.Instance.GetType().Assembly.GetType("LethalMimics.MimicManager");
             var toWhom = manager != null
                 ? AccessTools.Method(manager, "OwnerWeight", new[] { typeof(EnemyAI), typeof(ulong), typeof(List<PlayerControllerB>) }) : null;

@@ -30,7 +30,7 @@ namespace TalmeTia
 
         internal static void Register(Harmony harmony)
         {
-            if (!Chainloader.PluginInfos.TryGetValue("brant.LethalMimics", out var info) || info.Instance == null) return;
+            if (!Chainloader.PluginInfos.TryGetValue(AutoClips.MimicsGuid, out var info) || info.Instance == null) return;
             var emitter = info.Instance.GetType().Assembly.GetType("LethalMimics.MimicEmitter");
             var play = emitter != null
                 ? AccessTools.Method(emitter, "Play") : null;

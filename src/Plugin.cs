@@ -12,9 +12,9 @@ using UnityEngine;
 
 namespace TalmeTia
 {
-    [BepInPlugin("talmetia", "TalmeTia", "1.1.3")]
+    [BepInPlugin(Guid, "TalmeTia", Version)]
     [BepInDependency(MoreCompanyGuid, BepInDependency.DependencyFlags.SoftDependency)]
-    [BepInDependency("brant.LethalMimics", BepInDependency.DependencyFlags.SoftDependency)]
+    [BepInDependency(AutoClips.MimicsGuid, BepInDependency.DependencyFlags.SoftDependency)]
     public class Plugin : BaseUnityPlugin
     {
         internal const string Guid = "talmetia", Version = "1.1.3", MoreCompanyGuid = "me.swipez.melonloader.morecompany";
