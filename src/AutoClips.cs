@@ -381,8 +381,7 @@ internal sealed class AutoClips : IMicrophoneSubscriber
             // made.
             if (_tokens < 1f) return;
             _tokens--;
-            // Pieces gives a start and a length, so the second value sizes the copy.
-            var samples = new float[piece.to];
+            var samples = new float[piece.length];
             Array.Copy(mono, piece.from, samples, 0, samples.Length);
             // Recording the manager lets Drain discard lines that finish after the session has
             // changed.
@@ -443,9 +442,9 @@ internal sealed class AutoClips : IMicrophoneSubscriber
     /// What's to be said from what was said: the start of it, up to a sentence's length, plus one
     /// word-length run picked at random. Each is padded a twelfth of a second either side, and is
     /// given as its start, its length and its kind.
-    internal static List<(int from, int to, string kind)> Pieces(float[] mono, int rate)
+    internal static List<(int from, int length, string kind)> Pieces(float[] mono, int rate)
     {
-        var result = new List<(int from, int to, string kind)>();
+        var result = new List<(int from, int length, string kind)>();
         var runs = Runs(mono, rate);
         if (runs.Count == 0) return result;
         // A twelfth of a second of samples, e.g. 4000 at 48 kHz; starts and ends are clamped to
@@ -565,35 +564,35 @@ internal sealed class AutoClips : IMicrophoneSubscriber
         // whether the cache fits.
         if (_taps == null || _taps.Length != 2 * half + 1)
         {
-            var taps = new float[2 * half + 1];
+            var made = new float[2 * half + 1];
             // The cutoff in cycles per input sample, e.g. 0.15 of 48 kHz is 7200 Hz, below the 8
             // kHz limit of 16 kHz output.
-            double gain = 0.45 / decimate;
+            double cutoff = 0.45 / decimate;
             double sum = 0;
             for (var i = -half; i <= half; i++)
             {
-                var v = (i == 0 ? 2 * gain : Math.Sin(2 * Math.PI * gain * i) / (Math.PI * i))
+                var v = (i == 0 ? 2 * cutoff : Math.Sin(2 * Math.PI * cutoff * i) / (Math.PI * i))
                       * (0.54 + 0.46 * Math.Cos(Math.PI * i / half)); // a Hamming window over the whole reach
-                taps[i + half] = (float)v;
+                made[i + half] = (float)v;
                 sum += v;
             }
             // Normalised to unity gain, or the clip comes out quieter or louder depending on the ratio.
-            for (var i = 0; i < taps.Length; i++) taps[i] = (float)(taps[i] / sum);
-            _taps = taps;
+            for (var i = 0; i < made.Length; i++) made[i] = (float)(made[i] / sum);
+            _taps = made;
         }
         // Read once, so the loop uses a single array even if another worker replaces the cache.
-        var taps2 = _taps;
+        var taps = _taps;
         // Any leftover samples under one ratio are dropped, e.g. 48001 samples by 3 give 16000.
         var result = new float[source.Length / decimate];
         for (var i = 0; i < result.Length; i++)
         {
             var at = i * decimate;
             // The taps are symmetric, so each pair of neighbours is summed and multiplied once.
-            float sum = source[at] * taps2[half];
+            float sum = source[at] * taps[half];
             if (at >= half && at + half < source.Length) // the middle of the clip, so no checks at all
-                for (var t = 1; t <= half; t++) sum += (source[at - t] + source[at + t]) * taps2[half + t];
+                for (var t = 1; t <= half; t++) sum += (source[at - t] + source[at + t]) * taps[half + t];
             else // the ends - counting past them as silence
-                for (var t = 1; t <= half; t++) sum += ((at - t >= 0 ? source[at - t] : 0f) + (at + t < source.Length ? source[at + t] : 0f)) * taps2[half + t];
+                for (var t = 1; t <= half; t++) sum += ((at - t >= 0 ? source[at - t] : 0f) + (at + t < source.Length ? source[at + t] : 0f)) * taps[half + t];
             result[i] = sum;
         }
         return result;

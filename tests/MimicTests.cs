@@ -134,7 +134,7 @@ namespace Tests
             var pieces = AutoClips.Pieces(Game.Words(2f, (0.2f, 0.5f), (1f, 0.5f)), rate);
             Assert.Equal((rate / 5 - rate / 12, rate * 3 / 2 - rate / 5 + 2 * (rate / 12), "sentence"), pieces[0]);
             Assert.Equal("word", pieces[1].kind);
-            Assert.Equal(rate / 2 + 2 * (rate / 12), pieces[1].to);
+            Assert.Equal(rate / 2 + 2 * (rate / 12), pieces[1].length);
 
             // Past 4.5 s it's a phrase; one run is a sentence alone; runs too long for a word give none.
             Assert.Equal(["phrase", "word"], Kinds(Game.Words(7f, (0f, 0.5f), (1f, 0.5f), (2f, 0.5f), (3f, 0.5f), (4f, 0.5f), (5f, 0.5f))));
