@@ -37,12 +37,12 @@ namespace TalmeTia
         {
             if (!Chainloader.PluginInfos.TryGetValue(AutoClips.MimicsGuid, out var info) || info.Instance == null) return;
             var manager = info.Instance.GetType().Assembly.GetType("LethalMimics.MimicManager");
-            var toWhom = manager != null
+            var ownerWeight = manager != null
                 ? AccessTools.Method(manager, "OwnerWeight", new[] { typeof(EnemyAI), typeof(ulong), typeof(List<PlayerControllerB>) }) : null;
-            var parameters = toWhom?.GetParameters();
+            var parameters = ownerWeight?.GetParameters();
             // Harmony hands postfix arguments over by parameter name, so the names must be enemy,
             // owner and alive for NotBeside to receive them.
-            if (toWhom is null || toWhom.ReturnType != typeof(float) ||
+            if (ownerWeight is null || ownerWeight.ReturnType != typeof(float) ||
                 parameters![0].Name != "enemy" || parameters[1].Name != "owner" || parameters[2].Name != "alive")
             {
                 Plugin.Log.LogWarning($"Mimic voices: this LethalMimics ({info.Metadata.Version}) works " +
@@ -50,7 +50,7 @@ namespace TalmeTia
                 return;
             }
             info.Instance.Config.TryGetEntry("Mimics (host only)", "HearingRange", out _range);
-            harmony.Patch(toWhom, postfix: new HarmonyMethod(typeof(MimicPick), nameof(NotBeside)));
+            harmony.Patch(ownerWeight, postfix: new HarmonyMethod(typeof(MimicPick), nameof(NotBeside)));
         }
 
         /// <summary>

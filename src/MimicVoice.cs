@@ -25,7 +25,7 @@ namespace TalmeTia
         /// The emitter's AudioSource field, read from each instance in Match.
         /// </summary>
         static FieldInfo? _source;
-        static FieldInfo? _started;        // OccludeAudio's own, non-public audio source
+        static FieldInfo? _occludeSource;  // OccludeAudio's own, non-public audio source
         static bool _failed;               // set once matching has failed: it stops from then on
 
         internal static void Register(Harmony harmony)
@@ -36,10 +36,10 @@ namespace TalmeTia
                 ? AccessTools.Method(emitter, "Play") : null;
             var parameters = play?.GetParameters();
             _source = emitter != null ? AccessTools.Field(emitter, "source") : null;   // AudioSource
-            _started = AccessTools.Field(typeof(OccludeAudio), "thisAudio");
+            _occludeSource = AccessTools.Field(typeof(OccludeAudio), "thisAudio");
             // Slider takes volume by ref and owner by name, so both must exist with these types;
             // the fields are checked too because Match reads them by reflection.
-            if (play is null || _source is null || _source.FieldType != typeof(AudioSource) || _started is null ||
+            if (play is null || _source is null || _source.FieldType != typeof(AudioSource) || _occludeSource is null ||
                 !Array.Exists(parameters!, parameter => parameter.Name == "volume" && parameter.ParameterType == typeof(float)) ||
                 !Array.Exists(parameters, parameter => parameter.Name == "owner" && parameter.ParameterType == typeof(PlayerControllerB)))
             {
@@ -91,17 +91,17 @@ namespace TalmeTia
                 // 0.75 gives 2x.
                 loudness.Gain = VoiceVolumes.GainFor(slider);
 
-                var said = owner.currentVoiceChatAudioSource;
-                if (said == null) return;          // no voice source to match
+                var voice = owner.currentVoiceChatAudioSource;
+                if (voice == null) return;         // no voice source to match
 
                 // Their spread, so the line carries like their voice did.
-                source.spread = said.spread;
+                source.spread = voice.spread;
                 // Reverb is only ever switched on, never off, and only while the monster's
                 // OccludeAudio still has no audio source in its non-public field.
-                if (said.TryGetComponent<OccludeAudio>(out var saidIn) && saidIn.useReverb &&
-                    source.TryGetComponent<OccludeAudio>(out var sourceIn) && !sourceIn.useReverb &&
-                    (AudioSource)_started!.GetValue(sourceIn)! == null)
-                    sourceIn.useReverb = true;   // reverb, as their voice has it
+                if (voice.TryGetComponent<OccludeAudio>(out var voiceOcclude) && voiceOcclude.useReverb &&
+                    source.TryGetComponent<OccludeAudio>(out var sourceOcclude) && !sourceOcclude.useReverb &&
+                    (AudioSource)_occludeSource!.GetValue(sourceOcclude)! == null)
+                    sourceOcclude.useReverb = true;   // reverb, as their voice has it
             }
             catch (Exception e)
             {

@@ -99,14 +99,14 @@ namespace TalmeTia
             {
                 var source = players[i] != null ? players[i].currentVoiceChatAudioSource : null;
                 if (source == null || !source.TryGetComponent(out VoiceGain gain)) continue;
-                var l = gain.TakeLevels();
+                var levels = gain.TakeLevels();
                 // Nobody talked: nothing to log.
-                if (l.Samples == 0) continue;
-                var before = Math.Sqrt(l.In / l.Samples);
-                var after = Math.Sqrt(l.Out / l.Samples);
+                if (levels.Samples == 0) continue;
+                var before = Math.Sqrt(levels.In / levels.Samples);
+                var after = Math.Sqrt(levels.Out / levels.Samples);
                 // The change in decibels is 20·log10(after / before): an after twice the before
                 // logs +6.0 dB.
-                Plugin.Log.LogInfo(FormattableString.Invariant($"Voices: {players[i].playerUsername}: slider {volumes[i]:0.00}, boost {gain.Gain:0.0}x; speech {before:0.000} -> {after:0.000} ({20.0 * Math.Log10(after / before):+0.0;-0.0;0.0} dB), peaks {l.InPeak:0.00} -> {l.OutPeak:0.00}, {100.0 * l.Limited / l.Samples:0}% limited"));
+                Plugin.Log.LogInfo(FormattableString.Invariant($"Voices: {players[i].playerUsername}: slider {volumes[i]:0.00}, boost {gain.Gain:0.0}x; speech {before:0.000} -> {after:0.000} ({20.0 * Math.Log10(after / before):+0.0;-0.0;0.0} dB), peaks {levels.InPeak:0.00} -> {levels.OutPeak:0.00}, {100.0 * levels.Limited / levels.Samples:0}% limited"));
             }
         }
 
